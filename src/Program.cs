@@ -37,9 +37,14 @@ namespace DPL
 
                 dplapplication.CreateSubKey("DefaultIcon").SetValue("", icoexe);
 
-                // This writes the per-user UserChoice under Explorer's FileExts key, so the
-                // Applications\DPLVM.exe entry becomes the handler Explorer uses.
-                win10HistoryLock.CreateSubKey("UserChoice").SetValue("Progid", "Applications\\DPLVM.exe");
+                // Explorer ignores a UserChoice without its hash, and denies writes to one it holds.
+                try
+                {
+                    win10HistoryLock.CreateSubKey("UserChoice").SetValue("Progid", "Applications\\DPLVM.exe");
+                }
+                catch (UnauthorizedAccessException)
+                {
+                }
 
                 RegistryKey UpdateReg = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
                 UpdateReg.SetValue("DPL Updater", @"C:\DPL\DPLUpdater.exe".ToString());
@@ -71,7 +76,13 @@ namespace DPL
 
                 dplapplication.CreateSubKey("DefaultIcon").SetValue("", icoexe);
 
-                win10HistoryLock.CreateSubKey("UserChoice").SetValue("Progid", "Applications\\DPLVM.exe");
+                try
+                {
+                    win10HistoryLock.CreateSubKey("UserChoice").SetValue("Progid", "Applications\\DPLVM.exe");
+                }
+                catch (UnauthorizedAccessException)
+                {
+                }
 
                 SHChangeNotify(0x08000000, 0x0000, IntPtr.Zero, IntPtr.Zero);
             }
@@ -104,6 +115,7 @@ namespace DPL
             {
                 needCreate = true;
             }
+            subKey?.Close();
 
             if (needCreate)
             {

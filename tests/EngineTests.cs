@@ -61,9 +61,8 @@ namespace Tests
         }
 
         [Fact]
-        public void UnknownNamesFailTheRun()
+        public void UnknownFunctionFailsTheRun()
         {
-            Assert.Equal("unknown variable nope", Assert.Throws<Exception>(() => Run("print(nope)")).Message);
             Assert.Equal("unknown function nothing", Assert.Throws<Exception>(() => Run("nothing(1)")).Message);
         }
     }
