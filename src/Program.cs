@@ -180,10 +180,10 @@ namespace DPL
         /// </summary>
         public static bool Contains(string[] strs, string str)
         {
-            IEnumerator eror = strs.GetEnumerator();
-            while (eror.MoveNext())
+            IEnumerator enumerator = strs.GetEnumerator();
+            while (enumerator.MoveNext())
             {
-                if (eror.Current.Equals(str))
+                if (enumerator.Current.Equals(str))
                 {
                     return true;
                 }
