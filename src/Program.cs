@@ -47,7 +47,7 @@ namespace DPL
                 }
 
                 RegistryKey UpdateReg = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
-                UpdateReg.SetValue("DPL Updater", @"C:\DPL\DPLUpdater.exe".ToString());
+                UpdateReg.SetValue("DPL Updater", @"C:\DPL\DPLUpdater.exe");
 
 
 
@@ -99,7 +99,7 @@ namespace DPL
                 {
                     needCreate = true;
                 }
-                else if (subKey.GetValue("Create").ToString() == Application.ExecutablePath.ToString())
+                else if (subKey.GetValue("Create").ToString() == Application.ExecutablePath)
                 {
                     needCreate = false;
                 }
@@ -122,12 +122,12 @@ namespace DPL
                 try
                 {
                     RegistryKey r = Registry.ClassesRoot.CreateSubKey(subKeyName);
-                    r.SetValue("Create", Application.ExecutablePath.ToString());
+                    r.SetValue("Create", Application.ExecutablePath);
                     // The icon comes from the resource at index icoIndex inside DPL.dll in the
                     // startup folder.
                     r.CreateSubKey("DefaultIcon").SetValue("", Application.StartupPath + "\\DPL.dll," + icoIndex);
                     r.SetValue("", keyDesc);
-                    r.CreateSubKey("Shell").CreateSubKey("Open").CreateSubKey("Command").SetValue("", "\"" + Application.ExecutablePath.ToString() + "\" \"%1\"");
+                    r.CreateSubKey("Shell").CreateSubKey("Open").CreateSubKey("Command").SetValue("", "\"" + Application.ExecutablePath + "\" \"%1\"");
 
 
                     string openWith = fileExt;
