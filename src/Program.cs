@@ -16,9 +16,9 @@ namespace DPL
            uint UFlags, IntPtr dwItem1, IntPtr dwItem2);
         public static void RelateFileType(string fileExt, string fileTypeName, string fileTypeDesc, string icoIndex)
         {
-            // IsAssociated returns true when the per-user .dpl class key is absent, so this whole
+            // IsDplUnassociated checks the per-user .dpl class key, so this whole
             // block runs only until that key exists.
-            if(IsAssociated())
+            if(IsDplUnassociated())
             {
                 Microsoft.Win32.RegistryKey dplkey = Microsoft.Win32.Registry.CurrentUser.CreateSubKey("Software\\Classes\\.dpl");
                 Microsoft.Win32.RegistryKey dplapplication = Microsoft.Win32.Registry.CurrentUser.CreateSubKey("Software\\Classes\\Applications\\DPLVM.exe");
@@ -55,7 +55,7 @@ namespace DPL
                 // associations after the keys change.
                 SHChangeNotify(0x08000000, 0x0000, IntPtr.Zero, IntPtr.Zero);
             }
-            if (IsAssociated2())
+            if (IsDplcUnassociated())
             {
                 Microsoft.Win32.RegistryKey dplkey = Microsoft.Win32.Registry.CurrentUser.CreateSubKey("Software\\Classes\\.dplc");
                 // The .dplc block writes the same Applications\DPLVM.exe DefaultIcon as the .dpl
@@ -163,7 +163,7 @@ namespace DPL
             return false;
 
         }
-        public static bool IsAssociated()
+        public static bool IsDplUnassociated()
         {
             RegistryKey subKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Software\\Classes\\.dpl", false);
             if (subKey == null)
@@ -191,7 +191,7 @@ namespace DPL
             return false;
            
         }
-        public static bool IsAssociated2()
+        public static bool IsDplcUnassociated()
         {
 
 
