@@ -25,7 +25,6 @@ namespace DPL
 
                 Microsoft.Win32.RegistryKey win10HistoryLock = Microsoft.Win32.Registry.CurrentUser.CreateSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Explorer\\FileExts\\.dpl");
 
-                string curDir = Directory.GetCurrentDirectory();
                 string runexe = "\"" + Application.ExecutablePath + "\" %1";
                 string editexe = "\"" + "C:\\DPL" + "\\DPLIDE.EXE\" %1";
                 string icoexe = "C:\\DPL\\DPLICO.ico";
@@ -64,7 +63,6 @@ namespace DPL
 
                 Microsoft.Win32.RegistryKey win10HistoryLock = Microsoft.Win32.Registry.CurrentUser.CreateSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Explorer\\FileExts\\.dplc");
 
-                string curDir = Directory.GetCurrentDirectory();
                 string runexe = "\"" + Application.ExecutablePath + "\" %1";
                 string editexe = "\"" + "C:\\DPL" + "\\DPLIDE.EXE\" %1";
                 string icoexe = "C:\\DPL\\byte.ico";
@@ -130,10 +128,8 @@ namespace DPL
                     r.CreateSubKey("Shell").CreateSubKey("Open").CreateSubKey("Command").SetValue("", "\"" + Application.ExecutablePath + "\" \"%1\"");
 
 
-                    string openWith = fileExt;
-                    string openKeyName = subKeyName = fileTypeName;
-                    RegistryKey openWithSubKeyKey = Registry.ClassesRoot.CreateSubKey(openWith);
-                    openWithSubKeyKey.SetValue("", openKeyName);
+                    RegistryKey openWithSubKeyKey = Registry.ClassesRoot.CreateSubKey(fileExt);
+                    openWithSubKeyKey.SetValue("", subKeyName);
                 }
                 catch
                 {
